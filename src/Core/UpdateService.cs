@@ -33,8 +33,6 @@ namespace AspisGuard.Core {
                 request.ReadWriteTimeout = TimeoutMilliseconds;
                 request.UserAgent = AppInfo.Name + "/" + AppInfo.Version;
                 using (WebResponse response = request.GetResponse()) {
-                    // A redirect must not downgrade the feed to plain HTTP.
-                    if (response.ResponseUri.Scheme != Uri.UriSchemeHttps) return new UpdateResult(false, "Refused: the feed redirected away from HTTPS.");
                     using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) json = reader.ReadToEnd();
                 }
             } catch (Exception ex) {
