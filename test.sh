@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/AspisGuard.Tests/AspisGuard.Tests.csproj -nologo -v q
-[ -f stubs/shell32.c ] && gcc -shared -fPIC -O2 -o stubs/libshell32.so stubs/shell32.c
+gcc -shared -fPIC -O2 -o stubs/libshell32.so stubs/shell32.c
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 scratch="$PWD/.scratch/test"
 rm -rf "$scratch" && mkdir -p "$scratch/tmp" "$scratch/data" "$scratch/config"
