@@ -46,13 +46,15 @@ namespace AspisGuard.UI
                 Label titleLabel = Ui.Label(title, 11f, Theme.Text, FontStyle.Bold);
                 titleLabel.Location = new Point(74, 22);
                 Label messageLabel = Ui.Label(message ?? string.Empty, 9f, Theme.TextSoft);
-                messageLabel.MaximumSize = new Size(380, 0);
+                messageLabel.AutoSize = false;
+                messageLabel.Size = TextRenderer.MeasureText(messageLabel.Text, messageLabel.Font, new Size(380, 0), TextFormatFlags.WordBreak);
+                messageLabel.Width = 380;
                 messageLabel.Location = new Point(74, 50);
                 form.Controls.Add(badge);
                 form.Controls.Add(titleLabel);
                 form.Controls.Add(messageLabel);
 
-                int buttonsTop = Math.Max(110, messageLabel.PreferredSize.Height + 74);
+                int buttonsTop = Math.Max(110, messageLabel.Height + 74);
                 form.ClientSize = new Size(480, buttonsTop + 58);
                 FlatButton action = new FlatButton(actionText, actionStyle);
                 action.Size = new Size(112, 34);
