@@ -16,6 +16,7 @@ namespace AspisGuard.UI
             Label label = new Label();
             label.Text = text;
             label.AutoSize = true;
+            label.UseMnemonic = false;
             label.ForeColor = color;
             label.BackColor = Color.Transparent;
             label.Font = Theme.GetFont(size, style);
