@@ -224,8 +224,8 @@ namespace AspisGuard.Core {
             List<string> deduped = new List<string>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Targets are deduplicated without case, since two special folders may resolve to the
-            // same path.
-            foreach (string target in targets) if (seen.Add(target)) deduped.Add(target);
+            // same path or lie inside one another (under Mono, Personal is the home folder).
+            foreach (string target in targets) if (seen.Add(target) && !targets.Exists(t => t != target && FileScanner.IsUnder(target, t))) deduped.Add(target);
             return deduped;
         }
 
