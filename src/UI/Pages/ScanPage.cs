@@ -348,6 +348,10 @@ namespace AspisGuard.UI.Pages
                     {
                         emptyState.SetContent("Scan stopped", summary.FilesScanned.ToString("#,##0") + " files were checked before the scan stopped.", AspisIcon.Warning);
                     }
+                    else if (threatCount > 0)
+                    {
+                        emptyState.SetContent("Threats quarantined", "Detected items are isolated in the encrypted quarantine vault.", AspisIcon.ShieldCheck);
+                    }
                     else
                     {
                         emptyState.SetContent("No threats found", summary.FilesScanned.ToString("#,##0") + " files checked in " + summary.Duration.TotalSeconds.ToString("0.0") + " seconds. Your PC looks clean.", AspisIcon.ShieldCheck);
@@ -534,7 +538,7 @@ namespace AspisGuard.UI.Pages
             }
             else
             {
-                resultsSubtitle.Text = lastSummary.Cancelled ? "The scan was stopped" : "No threats detected";
+                resultsSubtitle.Text = lastSummary.Cancelled ? "The scan was stopped" : lastSummary.Threats.Count > 0 ? "All detected items have been resolved" : "No threats detected";
             }
             quarantineAllButton.Visible = actionableCount > 0;
         }
