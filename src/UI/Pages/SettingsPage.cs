@@ -331,6 +331,7 @@ namespace AspisGuard.UI.Pages
             Label versionLabel = Ui.Label("AspisGuard 1.0.0  -  Security & PC Care", 9.5f, Theme.Text, FontStyle.Bold);
             versionLabel.AutoSize = false;
             versionLabel.Location = new Point(20, 60);
+            versionLabel.Height = 20;
             versionLabel.Width = 500;
             Label engineLabel = Ui.Label("Signature and heuristic scanner, real-time File Shield, AES-256 quarantine vault and cleaner engine.", 8.25f, Theme.Muted, FontStyle.Regular);
             engineLabel.AutoSize = false;
@@ -448,7 +449,7 @@ namespace AspisGuard.UI.Pages
             // Leaves a few pixels of slack and keeps a minimum of 520 so that content placed at
             // fixed x positions still fits when the window is narrow. Example: a client width of
             // 900 gives cards 896 wide.
-            int width = Math.Max(520, body.ClientSize.Width - 4);
+            int width = Math.Max(520, body.ClientSize.Width - (body.VerticalScroll.Visible ? 22 : 4));
             for (int i = 0; i < cards.Count; i++)
             {
                 cards[i].Width = width;
