@@ -48,7 +48,7 @@ namespace AspisGuard.Core {
                     try {
                         // A wildcard pattern must match a whole path or stop at a separator; for
                         // example C:\Data\* excludes C:\Data\a and C:\Data\a\b.txt.
-                        patterns.Add(new System.Text.RegularExpressions.Regex("^(?:" + escaped + ")(?:\\\\|$)",
+                        patterns.Add(new System.Text.RegularExpressions.Regex("^(?:" + escaped + ")(?:" + System.Text.RegularExpressions.Regex.Escape(Path.DirectorySeparatorChar.ToString()) + "|$)",
                             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
                     } catch { }
                 } else prefixes.Add(value);

@@ -48,10 +48,11 @@ namespace AspisGuard.Tests
             foreach (string sub in new[] { "skipme", "keep" })
                 File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, sub)).FullName, "eicar.com"), ScanTests.Eicar);
             SettingsStore.Current.Exclusions.Clear();
-            SettingsStore.Current.Exclusions.Add(Path.Combine(root, "skip*"));
+            SettingsStore.Current.Exclusions.Add(Path.Combine(root, "skip??"));
             try
             {
-                ScanSummary summary = ScanEngine.Run(ScanKind.Custom, new[] { root }, null, null, CancellationToken.None);
+                // The excluded folder's file is also named as a target of its own.
+                ScanSummary summary = ScanEngine.Run(ScanKind.Custom, new[] { root, Path.Combine(root, "skipme", "eicar.com") }, null, null, CancellationToken.None);
                 Assert.Equal(new[] { Path.Combine(root, "keep", "eicar.com") }, summary.Threats.Select(t => t.Path).ToArray());
             }
             finally { SettingsStore.Current.Exclusions.Clear(); }

@@ -444,7 +444,7 @@ namespace AspisGuard.UI.Pages
                 progressStatus.Text = progress.Phase == "Preparing" ? "Preparing scan" : "Scanning";
                 progressCounts.Text = progress.FilesScanned.ToString("#,##0") + (progress.FilesScanned == 1 ? " file  -  " : " files  -  ")
                     + progress.ThreatsFound + (progress.ThreatsFound == 1 ? " threat  -  " : " threats  -  ")
-                    + progress.Elapsed.ToString(@"m\:ss");
+                    + (int)progress.Elapsed.TotalMinutes + progress.Elapsed.ToString(@"\:ss");
                 currentLabel.Text = string.IsNullOrEmpty(progress.CurrentPath) ? "Preparing scan targets ..." : progress.CurrentPath;
             }
             catch (ObjectDisposedException) { }
