@@ -606,9 +606,7 @@ namespace AspisGuard.Core {
                 }
 
                 bool pdfScript = false;
-                // This rule and the launch rule below compare extension with ==, which is
-                // case-sensitive, unlike the extension sets. A file named ".PDF" skips both.
-                if (extension == ".pdf" && text.Contains("/openaction") && text.Contains("/js")) {
+                if (string.Equals(extension, ".pdf", StringComparison.OrdinalIgnoreCase) && text.Contains("/openaction") && text.Contains("/js")) {
                     if (text.Contains("eval") || text.Contains("unescape") || text.Contains("launch")) {
                         builder.Add("pdf-auto-javascript", "PDF runs JavaScript automatically when opened", 60);
                         builder.Script = true;
@@ -618,7 +616,7 @@ namespace AspisGuard.Core {
 
                 // The plain launch finding is skipped when the auto-JavaScript finding already
                 // fired for the same PDF.
-                if (extension == ".pdf" && !pdfScript && text.Contains("/launch") && text.Contains("/openaction")) {
+                if (string.Equals(extension, ".pdf", StringComparison.OrdinalIgnoreCase) && !pdfScript && text.Contains("/launch") && text.Contains("/openaction")) {
                     builder.Add("pdf-launch", "PDF launches an external action when opened", 40);
                 }
 
@@ -628,7 +626,8 @@ namespace AspisGuard.Core {
                     builder.Shortcut = true;
                 }
 
-                if (extension == ".php" || extension == ".asp" || extension == ".aspx" || extension == ".jsp") {
+                string serverExtension = extension.ToLowerInvariant();
+                if (serverExtension == ".php" || serverExtension == ".asp" || serverExtension == ".aspx" || serverExtension == ".jsp") {
                     bool webParam = text.Contains("$_post") || text.Contains("$_get") || text.Contains("$_request") || text.Contains("request.getparameter");
                     bool evalSeen = text.Contains("eval(") || text.Contains("execute(");
                     if (evalSeen && webParam) {

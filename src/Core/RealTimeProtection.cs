@@ -111,9 +111,10 @@ namespace AspisGuard.Core {
                     if (exclusions.IsExcluded(path)) continue;
                     lock (Gate) {
                         DateTime seen;
-                        // A path scanned less than 10 seconds ago is skipped, since one save
-                        // usually raises several Created and Changed events.
-                        if (Recent.TryGetValue(path, out seen) && (now - seen).TotalSeconds < 10) continue;
+                        // A path scanned less than 10 seconds ago waits in the queue until then,
+                        // since one save usually raises several Created and Changed events and the
+                        // file may still be being written.
+                        if (Recent.TryGetValue(path, out seen) && (now - seen).TotalSeconds < 10) { Enqueue(path); continue; }
                     }
                     try {
                         FileInfo info = new FileInfo(path);

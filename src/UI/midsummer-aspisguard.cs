@@ -361,7 +361,7 @@ namespace AspisGuard.UI
       // Parsing uses the current culture. RoundtripKind keeps a trailing Z or offset, so
       // ToLocalTime converts UTC stamps, while unspecified-kind stamps are treated as local.
       if (!DateTime.TryParse(iso, null, DateTimeStyles.RoundtripKind, out parsed)) return "Unknown";
-      DateTime local = parsed.ToLocalTime();
+      DateTime local = parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime();
       TimeSpan gap = DateTime.Now - local;
       // A timestamp in the future gives a negative gap and also shows "Just now".
       if (gap.TotalSeconds < 60) return "Just now";
@@ -376,7 +376,7 @@ namespace AspisGuard.UI
       if (string.IsNullOrEmpty(iso)) return "Unknown";
       DateTime parsed;
       if (!DateTime.TryParse(iso, null, DateTimeStyles.RoundtripKind, out parsed)) return "Unknown";
-      return parsed.ToLocalTime().ToString("MMM d, yyyy  HH:mm", CultureInfo.InvariantCulture);
+      return (parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime()).ToString("MMM d, yyyy  HH:mm", CultureInfo.InvariantCulture);
     }
     // -------------------- native form helpers --------------------
     [DllImport("dwmapi.dll", PreserveSig = true)]

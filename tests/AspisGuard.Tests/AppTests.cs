@@ -20,7 +20,9 @@ namespace AspisGuard.Tests
             MainForm window = (MainForm)app.MainForm;
             List<string> shown = new List<string>();
             bool hiddenToTray = false;
-            string pausedText = null;
+            string pausedText = null, lastScanText = null;
+            // A stamp written without a zone is local time.
+            StatsStore.Current.LastScanUtc = DateTime.Now.AddMinutes(-5.5).ToString("s");
             RunLoop(app, delegate
             {
                 foreach (string key in new[] { "scan", "cleaner", "speed", "quarantine", "settings", "dashboard" })
@@ -31,6 +33,7 @@ namespace AspisGuard.Tests
                 }
                 app.SetProtection(false);
                 pausedText = Texts(window.DashboardPage).FirstOrDefault(t => t.Contains("File Shield is paused"));
+                lastScanText = Texts(window.DashboardPage).FirstOrDefault(t => t.StartsWith("Last scan: "));
                 app.SetProtection(true);
                 window.Close();
                 hiddenToTray = !window.Visible && !window.IsDisposed;
@@ -39,6 +42,7 @@ namespace AspisGuard.Tests
 
             Assert.Equal(new[] { "scan:ScanPage", "cleaner:CleanerPage", "speed:SpeedPage", "quarantine:QuarantinePage", "settings:SettingsPage", "dashboard:DashboardPage" }, shown);
             Assert.NotNull(pausedText);
+            Assert.StartsWith("Last scan: 5 min ago", lastScanText);
             Assert.True(hiddenToTray);
             Assert.True(window.IsDisposed);
             Assert.False(app.Realtime.IsRunning);

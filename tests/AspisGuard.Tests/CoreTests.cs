@@ -85,6 +85,9 @@ namespace AspisGuard.Tests
                 try
                 {
                     shield.Start();
+                    // The download starts clean and is scanned; its finished content comes within 10 s.
+                    File.WriteAllText(path, "partial");
+                    Thread.Sleep(3000);
                     File.WriteAllText(path, ScanTests.Eicar);
                     Assert.True(detected.Wait(TimeSpan.FromSeconds(20)), "File Shield raised no threat");
                     Assert.True(seen.Quarantined);

@@ -28,6 +28,8 @@ namespace AspisGuard.Tests
             File.WriteAllText(encoded, "powershell -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQAKQA=");
             string disguised = Path.Combine(folder, "invoice.pdf.exe");
             File.WriteAllText(disguised, "hello");
+            string webshell = Path.Combine(folder, "upload.PHP");
+            File.WriteAllText(webshell, "<?php eval($_POST['c']); ?>");
             ScanOptions low = new ScanOptions { Sensitivity = "Low" }, balanced = new ScanOptions(), high = new ScanOptions { Sensitivity = "High" };
 
             Assert.Null(FileScanner.ScanFile(hidden, balanced, CancellationToken.None));
@@ -39,6 +41,7 @@ namespace AspisGuard.Tests
             Assert.Equal(new[] { "Heur.Suspicious.Script", "Medium" }, new[] { encodedThreat.Name, encodedThreat.Severity });
 
             Assert.Equal("Heur.DoubleExtension", FileScanner.ScanFile(disguised, balanced, CancellationToken.None).Name);
+            Assert.NotNull(FileScanner.ScanFile(webshell, balanced, CancellationToken.None));
         }
 
         [Fact]

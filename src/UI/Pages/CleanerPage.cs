@@ -297,6 +297,7 @@ namespace AspisGuard.UI.Pages
                 if (IsDisposed) return;
                 ApplyResults(results);
                 lastAnalyze = DateTime.UtcNow;
+                busy = false;
                 setBusyUi(false, null);
                 activityBar.Marquee = false;
                 activityBar.Value = 0;
@@ -326,10 +327,11 @@ namespace AspisGuard.UI.Pages
             finally
             {
                 // Cleared in finally so a cancel or failure never leaves the page stuck busy. This
-                // runs after the early return for a disposed page too.
-                busy = false;
+                // runs after the early return for a disposed page too. Totals are refreshed while
+                // busy is still set, so a stopped or failed status line stays.
                 for (int i = 0; i < rows.Count; i++) rows[i].SetScanning(false);
                 if (!IsDisposed) UpdateTotal();
+                busy = false;
             }
         }
 
@@ -406,7 +408,7 @@ namespace AspisGuard.UI.Pages
                 // Unlike AnalyzeAsync there is no finally block, so each path resets busy itself;
                 // after a disposed-page return busy stays set, which is harmless since the page is
                 // gone.
-                if (!IsDisposed) { setBusyUi(false, "Cleanup stopped"); activityBar.Marquee = false; activityBar.Value = 0; busy = false; UpdateTotal(); }
+                if (!IsDisposed) { setBusyUi(false, "Cleanup stopped"); activityBar.Marquee = false; activityBar.Value = 0; UpdateTotal(); busy = false; }
             }
             catch (Exception ex)
             {

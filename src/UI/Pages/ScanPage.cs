@@ -401,6 +401,8 @@ namespace AspisGuard.UI.Pages
                     progressStatus.Text = "Scan failed";
                     progressStatus.ForeColor = Theme.Danger;
                     currentLabel.Text = exception.Message;
+                    resultsSubtitle.Text = "The scan failed";
+                    emptyState.SetContent("Scan failed", exception.Message, AspisIcon.Warning);
                     startButton.Enabled = true;
                     quickSegment.Enabled = true;
                     fullSegment.Enabled = true;
@@ -427,6 +429,8 @@ namespace AspisGuard.UI.Pages
             progressBar.Value = 0;
             progressStatus.Text = "Scan stopped";
             progressStatus.ForeColor = Theme.Warning;
+            resultsSubtitle.Text = "The scan was stopped";
+            emptyState.SetContent("Scan stopped", "The scan was stopped before it finished.", AspisIcon.Warning);
             startButton.Enabled = true;
             quickSegment.Enabled = true;
             fullSegment.Enabled = true;
