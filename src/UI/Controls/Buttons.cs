@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace AspisGuard.UI
 {
     /// <summary>A flat, rounded button in one of the ButtonStyle looks, with an optional icon.</summary>
-    public class FlatButton : Control
+    public class FlatButton : PaintedControl
     {
         private readonly ButtonStyle style;
         private readonly HoverState state;
@@ -14,7 +14,6 @@ namespace AspisGuard.UI
 
         public FlatButton(string text, ButtonStyle style)
         {
-            SetStyle(Surface.Painted, true);
             SetStyle(ControlStyles.StandardDoubleClick, false);
             this.style = style;
             state = new HoverState(this);
@@ -35,11 +34,6 @@ namespace AspisGuard.UI
         {
             base.OnTextChanged(e);
             Invalidate();
-        }
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            e.Graphics.Clear(Surface.Under(this));
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -101,14 +95,13 @@ namespace AspisGuard.UI
     }
 
     /// <summary>One choice of a segmented selector; Active shows the accent look.</summary>
-    public class SegmentButton : Control
+    public class SegmentButton : PaintedControl
     {
         private readonly HoverState state;
         private bool active;
 
         public SegmentButton(string text)
         {
-            SetStyle(Surface.Painted, true);
             SetStyle(ControlStyles.StandardDoubleClick, false);
             state = new HoverState(this);
             Text = text;
@@ -121,11 +114,6 @@ namespace AspisGuard.UI
         {
             get { return active; }
             set { active = value; Invalidate(); }
-        }
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            e.Graphics.Clear(Surface.Under(this));
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -141,7 +129,7 @@ namespace AspisGuard.UI
     }
 
     /// <summary>A sidebar navigation entry with an icon; Active marks the page shown.</summary>
-    public class NavButton : Control
+    public class NavButton : PaintedControl
     {
         private readonly HoverState state;
         private readonly AspisIcon icon;
@@ -149,7 +137,6 @@ namespace AspisGuard.UI
 
         public NavButton(string text, AspisIcon icon)
         {
-            SetStyle(Surface.Painted, true);
             SetStyle(ControlStyles.StandardDoubleClick, false);
             state = new HoverState(this);
             this.icon = icon;
@@ -162,11 +149,6 @@ namespace AspisGuard.UI
         {
             get { return active; }
             set { active = value; Invalidate(); }
-        }
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            e.Graphics.Clear(Surface.Under(this));
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace AspisGuard.UI
 {
     /// <summary>An on/off switch; a user's click flips it and raises CheckedChanged.</summary>
-    public class ToggleSwitch : Control
+    public class ToggleSwitch : PaintedControl
     {
         private readonly HoverState state;
         private bool isChecked;
@@ -15,7 +15,6 @@ namespace AspisGuard.UI
 
         public ToggleSwitch()
         {
-            SetStyle(Surface.Painted, true);
             SetStyle(ControlStyles.StandardDoubleClick, false);
             state = new HoverState(this);
             Size = new Size(44, 24);
@@ -42,11 +41,6 @@ namespace AspisGuard.UI
             if (CheckedChanged != null) CheckedChanged(this, EventArgs.Empty);
         }
 
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            e.Graphics.Clear(Surface.Under(this));
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
@@ -68,7 +62,7 @@ namespace AspisGuard.UI
     }
 
     /// <summary>A settings line: title and subtitle on the left, a ToggleSwitch on the right.</summary>
-    public class SettingToggleRow : Control
+    public class SettingToggleRow : PaintedControl
     {
         private readonly ToggleSwitch toggle;
         private readonly string title;
@@ -78,7 +72,6 @@ namespace AspisGuard.UI
 
         public SettingToggleRow(string title, string subtitle, int top)
         {
-            SetStyle(Surface.Painted, true);
             this.title = title;
             this.subtitle = subtitle;
             toggle = new ToggleSwitch();
@@ -102,11 +95,6 @@ namespace AspisGuard.UI
         {
             base.OnResize(e);
             if (toggle != null) toggle.Location = new Point(Width - toggle.Width, (Height - toggle.Height) / 2);
-        }
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            e.Graphics.Clear(Surface.Under(this));
         }
 
         protected override void OnPaint(PaintEventArgs e)
