@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Web.Script.Serialization;
 
@@ -11,6 +12,17 @@ namespace AspisGuard.Core {
 
         public static T Deserialize<T>(string json) {
             return NewSerializer().Deserialize<T>(json);
+        }
+
+        /// <summary>Reads path as T; a missing, unreadable or null file gives a new T, and a read error is logged.</summary>
+        public static T LoadOrNew<T>(string path, string failure) where T : class, new() {
+            try {
+                if (File.Exists(path)) {
+                    T value = Deserialize<T>(File.ReadAllText(path));
+                    if (value != null) return value;
+                }
+            } catch (Exception ex) { Log.Error(failure, ex); }
+            return new T();
         }
 
         /// <summary>Writes a temporary file beside the target, then replaces the target with it.</summary>

@@ -153,15 +153,7 @@ namespace AspisGuard.Core {
             return removed;
         }
 
-        private static List<QuarantineEntry> LoadIndex() {
-            try {
-                if (File.Exists(IndexFile)) {
-                    List<QuarantineEntry> entries = JsonUtil.Deserialize<List<QuarantineEntry>>(File.ReadAllText(IndexFile));
-                    if (entries != null) return entries;
-                }
-            } catch (Exception ex) { Log.Error("Failed to read the quarantine index", ex); }
-            return new List<QuarantineEntry>();
-        }
+        private static List<QuarantineEntry> LoadIndex() { return JsonUtil.LoadOrNew<List<QuarantineEntry>>(IndexFile, "Failed to read the quarantine index"); }
 
         private static void SaveIndex(List<QuarantineEntry> entries) { JsonUtil.SaveAtomic(IndexFile, entries); }
 

@@ -227,15 +227,7 @@ namespace AspisGuard.Core {
             return "The item could not be " + action + ": " + ex.Message;
         }
 
-        private static List<StartupBackup> LoadBackups() {
-            try {
-                if (File.Exists(BackupIndex)) {
-                    List<StartupBackup> backups = JsonUtil.Deserialize<List<StartupBackup>>(File.ReadAllText(BackupIndex));
-                    if (backups != null) return backups;
-                }
-            } catch (Exception ex) { Log.Error("Failed to read the startup backup", ex); }
-            return new List<StartupBackup>();
-        }
+        private static List<StartupBackup> LoadBackups() { return JsonUtil.LoadOrNew<List<StartupBackup>>(BackupIndex, "Failed to read the startup backup"); }
 
         private static void SaveBackups(List<StartupBackup> backups) { JsonUtil.SaveAtomic(BackupIndex, backups); }
     }

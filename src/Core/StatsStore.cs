@@ -26,11 +26,7 @@ namespace AspisGuard.Core {
         public static Stats Current {
             get {
                 lock (Gate) {
-                    if (current == null) {
-                        try { if (File.Exists(FilePath)) current = JsonUtil.Deserialize<Stats>(File.ReadAllText(FilePath)); }
-                        catch (Exception ex) { Log.Error("Failed to load stats", ex); }
-                        if (current == null) current = new Stats();
-                    }
+                    if (current == null) current = JsonUtil.LoadOrNew<Stats>(FilePath, "Failed to load stats");
                     return current;
                 }
             }
