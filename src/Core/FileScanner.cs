@@ -484,7 +484,7 @@ namespace AspisGuard.Core {
             // reach this method but add nothing here; executables are scored by
             // AnalyzePortableExecutable instead.
             if (scriptFile || documentFile) {
-                bool invokeSeen = text.Contains("powershell") || text.Contains("pwsh");
+                bool powerShellSeen = text.Contains("powershell") || text.Contains("pwsh");
 
                 bool iexSeen = text.Contains("invoke-expression") || text.Contains("iex(") || text.Contains("iex ") ||
                     text.Contains("|iex") || text.Contains(";iex") || text.Contains("iex;");
@@ -505,7 +505,7 @@ namespace AspisGuard.Core {
                     builder.Script = true;
                 }
 
-                if (base64Seen && (invokeSeen || iexSeen)) {
+                if (base64Seen && (powerShellSeen || iexSeen)) {
                     builder.Add("ps-frombase64", "Encoded command hidden with FromBase64String", 55);
                     builder.Script = true;
                 }
@@ -515,7 +515,7 @@ namespace AspisGuard.Core {
                     builder.Script = true;
                 }
 
-                if (invokeSeen && hiddenWindow && bypassPolicy) {
+                if (powerShellSeen && hiddenWindow && bypassPolicy) {
                     builder.Add("ps-hidden-bypass", "Hidden PowerShell execution with policy bypass", 45);
                     builder.Script = true;
                 }
@@ -551,7 +551,7 @@ namespace AspisGuard.Core {
                     if (text.Contains(".run")) {
                         builder.Add("wscript-run", "Windows Script Host launches another process", 25);
                     }
-                    if (invokeSeen || text.Contains("cmd.exe") || text.Contains("http")) {
+                    if (powerShellSeen || text.Contains("cmd.exe") || text.Contains("http")) {
                         builder.Add("wscript-launch", "Script host launches a shell or downloads content", 20);
                     }
                 }
@@ -587,12 +587,12 @@ namespace AspisGuard.Core {
                     builder.Ransom = true;
                 }
 
-                if (text.Contains("schtasks") && text.Contains("/create") && (invokeSeen || text.Contains("http") || text.Contains("mshta"))) {
+                if (text.Contains("schtasks") && text.Contains("/create") && (powerShellSeen || text.Contains("http") || text.Contains("mshta"))) {
                     builder.Add("scheduled-task-persistence", "Creates a scheduled task for a remote payload", 55);
                     builder.Script = true;
                 }
 
-                if (text.Contains("currentversion\\run") && (invokeSeen || text.Contains("wscript") || text.Contains("mshta") || text.Contains("http"))) {
+                if (text.Contains("currentversion\\run") && (powerShellSeen || text.Contains("wscript") || text.Contains("mshta") || text.Contains("http"))) {
                     builder.Add("run-key-persistence", "Adds a downloader to the Run registry key", 55);
                     builder.Script = true;
                 }
@@ -704,8 +704,7 @@ namespace AspisGuard.Core {
                 for (int i = 0; i < sectionCount; i++) {
                     int entry = sectionTable + i * 40;
                     StringBuilder nameBuilder = new StringBuilder(8);
-                    int j;
-                    for (j = 0; j < 8; j++) {
+                    for (int j = 0; j < 8; j++) {
                         byte value = data[entry + j];
                         if (value == 0) {
                             break;
@@ -718,8 +717,8 @@ namespace AspisGuard.Core {
                     uint virtualAddress = BitConverter.ToUInt32(data, entry + 12);
                     uint rawSize = BitConverter.ToUInt32(data, entry + 16);
 
-                    for (int j2 = 0; j2 < PackedSectionNames.Length; j2++) {
-                        if (name == PackedSectionNames[j2]) {
+                    for (int j = 0; j < PackedSectionNames.Length; j++) {
+                        if (name == PackedSectionNames[j]) {
                             matchedPackers++;
                             break;
                         }

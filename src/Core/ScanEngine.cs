@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace AspisGuard.Core {
@@ -30,7 +31,7 @@ namespace AspisGuard.Core {
 
     internal class ExclusionMatcher {
         private readonly List<string> prefixes = new List<string>();
-        private readonly List<System.Text.RegularExpressions.Regex> patterns = new List<System.Text.RegularExpressions.Regex>();
+        private readonly List<Regex> patterns = new List<Regex>();
         public ExclusionMatcher(IEnumerable<string> exclusions) {
             if (exclusions == null) return;
             foreach (string item in exclusions) {
@@ -44,12 +45,12 @@ namespace AspisGuard.Core {
                 if (value.IndexOf('*') >= 0 || value.IndexOf('?') >= 0) {
                     // After escaping, * becomes .* and ? becomes one character; other regex
                     // characters are matched literally.
-                    string escaped = System.Text.RegularExpressions.Regex.Escape(value).Replace("\\*", ".*").Replace("\\?", ".");
+                    string escaped = Regex.Escape(value).Replace("\\*", ".*").Replace("\\?", ".");
                     try {
                         // A wildcard pattern must match a whole path or stop at a separator; for
                         // example C:\Data\* excludes C:\Data\a and C:\Data\a\b.txt.
-                        patterns.Add(new System.Text.RegularExpressions.Regex("^(?:" + escaped + ")(?:" + System.Text.RegularExpressions.Regex.Escape(Path.DirectorySeparatorChar.ToString()) + "|$)",
-                            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
+                        patterns.Add(new Regex("^(?:" + escaped + ")(?:" + Regex.Escape(Path.DirectorySeparatorChar.ToString()) + "|$)",
+                            RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant));
                     } catch { }
                 } else prefixes.Add(value);
             }

@@ -278,7 +278,7 @@ namespace AspisGuard.UI.Pages
         {
             busy = true;
             cancellation = new CancellationTokenSource();
-            setBusyUi(true, "Analyzing selected locations ...");
+            SetBusyUi(true, "Analyzing selected locations ...");
             // All categories are analyzed, not just ticked ones, so totals stay correct when the
             // user ticks another category later.
             for (int i = 0; i < rows.Count; i++) rows[i].SetScanning(true);
@@ -298,7 +298,7 @@ namespace AspisGuard.UI.Pages
                 ApplyResults(results);
                 lastAnalyze = DateTime.UtcNow;
                 busy = false;
-                setBusyUi(false, null);
+                SetBusyUi(false, null);
                 activityBar.Marquee = false;
                 activityBar.Value = 0;
                 UpdateTotal();
@@ -308,7 +308,7 @@ namespace AspisGuard.UI.Pages
             {
                 if (!IsDisposed)
                 {
-                    setBusyUi(false, "Analysis stopped");
+                    SetBusyUi(false, "Analysis stopped");
                     activityBar.Marquee = false;
                     activityBar.Value = 0;
                     UpdateTotal();
@@ -318,7 +318,7 @@ namespace AspisGuard.UI.Pages
             {
                 if (!IsDisposed)
                 {
-                    setBusyUi(false, "Analysis failed");
+                    SetBusyUi(false, "Analysis failed");
                     activityBar.Marquee = false;
                     activityBar.Value = 0;
                     Dialogs.Error(FindForm(), "Analyze failed", ex.Message);
@@ -379,7 +379,7 @@ namespace AspisGuard.UI.Pages
 
             busy = true;
             cancellation = new CancellationTokenSource();
-            setBusyUi(true, "Cleaning ...");
+            SetBusyUi(true, "Cleaning ...");
             activityBar.Marquee = true;
 
             try
@@ -408,11 +408,11 @@ namespace AspisGuard.UI.Pages
                 // Unlike AnalyzeAsync there is no finally block, so each path resets busy itself;
                 // after a disposed-page return busy stays set, which is harmless since the page is
                 // gone.
-                if (!IsDisposed) { setBusyUi(false, "Cleanup stopped"); activityBar.Marquee = false; activityBar.Value = 0; UpdateTotal(); busy = false; }
+                if (!IsDisposed) { SetBusyUi(false, "Cleanup stopped"); activityBar.Marquee = false; activityBar.Value = 0; UpdateTotal(); busy = false; }
             }
             catch (Exception ex)
             {
-                if (!IsDisposed) { setBusyUi(false, "Cleanup failed"); activityBar.Marquee = false; activityBar.Value = 0; busy = false; Dialogs.Error(FindForm(), "Cleanup failed", ex.Message); }
+                if (!IsDisposed) { SetBusyUi(false, "Cleanup failed"); activityBar.Marquee = false; activityBar.Value = 0; busy = false; Dialogs.Error(FindForm(), "Cleanup failed", ex.Message); }
             }
         }
 
@@ -421,7 +421,7 @@ namespace AspisGuard.UI.Pages
         /// Stop and the activity bar only then. A null or empty message keeps the current summary
         /// text.
         /// </summary>
-        private void setBusyUi(bool isBusy, string message)
+        private void SetBusyUi(bool isBusy, string message)
         {
             analyzeButton.Enabled = !isBusy;
             cleanButton.Enabled = !isBusy;

@@ -136,7 +136,7 @@ namespace AspisGuard.UI.Pages
             rootLayout.Controls.Add(listCard, 0, 2);
             this.Controls.Add(rootLayout);
 
-            AspisGuard.Core.EventHub.QuarantineChanged += OnQuarantineChanged;
+            EventHub.QuarantineChanged += OnQuarantineChanged;
             LoadEntries();
         }
 
@@ -145,7 +145,7 @@ namespace AspisGuard.UI.Pages
         /// Unsubscribes from the static hub so it no longer holds the page alive or calls into
         /// disposed controls.
         /// </summary>
-        public override void Shutdown() { AspisGuard.Core.EventHub.QuarantineChanged -= OnQuarantineChanged; }
+        public override void Shutdown() { EventHub.QuarantineChanged -= OnQuarantineChanged; }
 
         private void OnQuarantineChanged()
         {
@@ -224,7 +224,7 @@ namespace AspisGuard.UI.Pages
             string restored = string.Empty, error = string.Empty;
             // Restore runs off the UI thread; the out values are written inside the task and read
             // only after the await.
-            bool ok = await System.Threading.Tasks.Task.Run(delegate { return QuarantineManager.Restore(row.Entry.Id, out restored, out error); });
+            bool ok = await Task.Run(delegate { return QuarantineManager.Restore(row.Entry.Id, out restored, out error); });
             // The page may close while the task runs; it stops here before touching controls.
             if (IsDisposed) return;
             // The row stays busy during the operation so it cannot be clicked twice. Busy is
@@ -246,7 +246,7 @@ namespace AspisGuard.UI.Pages
 
             row.SetBusy(true);
             string error = string.Empty;
-            bool ok = await System.Threading.Tasks.Task.Run(delegate { return QuarantineManager.Delete(row.Entry.Id, out error); });
+            bool ok = await Task.Run(delegate { return QuarantineManager.Delete(row.Entry.Id, out error); });
             if (IsDisposed) return;
 
             row.SetBusy(false);
@@ -269,7 +269,7 @@ namespace AspisGuard.UI.Pages
             // another pass.
             deleteAllButton.Enabled = false;
             int failed = 0;
-            int removed = await System.Threading.Tasks.Task.Run(delegate { return QuarantineManager.DeleteAll(out failed); });
+            int removed = await Task.Run(delegate { return QuarantineManager.DeleteAll(out failed); });
 
             if (IsDisposed) return;
             deleteAllButton.Enabled = true;

@@ -281,9 +281,8 @@ namespace AspisGuard.UI.Pages
             cancellation = new CancellationTokenSource();
             Progress<ScanProgress> progress = new Progress<ScanProgress>(OnProgress);
 
-            ScanKind scanKind = kind;
             List<string> scanTargets = new List<string>();
-            if (scanKind == ScanKind.Custom)
+            if (kind == ScanKind.Custom)
             {
                 scanTargets.Add(customPath);
             }
@@ -294,7 +293,7 @@ namespace AspisGuard.UI.Pages
                 // Progress<T>, which was created on the UI thread and so posts OnProgress to it.
                 // The target list stays empty for Quick and Full, leaving the engine to pick
                 // locations.
-                ScanSummary summary = await Task.Run(() => ScanEngine.Run(scanKind, scanTargets, options, progress, cancellation.Token));
+                ScanSummary summary = await Task.Run(() => ScanEngine.Run(kind, scanTargets, options, progress, cancellation.Token));
                 // The await resumes on the UI thread; if the page was disposed or the app is
                 // shutting down while the scan ran, touching controls here would throw, so the
                 // result is dropped.

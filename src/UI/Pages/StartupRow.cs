@@ -49,7 +49,7 @@ namespace AspisGuard.UI.Pages
             Margin = new Padding(0, 0, 0, 8);
 
             badge = new IconBadge();
-            badge.Icon = entry.Enabled ? AspisIcon.Startup : AspisIcon.Startup;
+            badge.Icon = AspisIcon.Startup;
             badge.Accent = entry.Enabled ? Theme.Accent : Theme.Muted;
             badge.Location = new Point(16, 21);
             badge.Size = new Size(38, 38);
